@@ -11,6 +11,36 @@ namespace UGF
 {
     public class Encoding
     {
+        public static int Main(string[] args)
+        {
+            try
+            {
+                if (args.Length == 3 && args[0] == "encode")
+                {
+                    using (Bitmap bitmap = new Bitmap(args[1]))
+                    {
+                        File.WriteAllBytes(args[2], Encode(bitmap));
+                    }
+                    return 0;
+                }
+                if (args.Length == 3 && args[0] == "decode")
+                {
+                    using (Bitmap bitmap = Decode(args[1]))
+                    {
+                        bitmap.Save(args[2], ImageFormat.Png);
+                    }
+                    return 0;
+                }
+            }
+            catch (InvalidDataException e)
+            {
+                Console.WriteLine(e.Message);
+                return 1;
+            }
+            Console.WriteLine("Usage: UGF encode <image> <file.ugf> | UGF decode <file.ugf> <image.png>");
+            return 1;
+        }
+
         static byte[] Encode(Bitmap bitmap)
         {
             int height= bitmap.Height;
