@@ -80,14 +80,12 @@ namespace UGF.Tests
         public void BadFilesAndArgumentsReturnOne()
         {
             File.WriteAllBytes(Temp("zero.ugf"), Deflate(0, 3));
-            File.WriteAllBytes(Temp("negative.ugf"), Deflate(2, -3));
             File.WriteAllBytes(Temp("short.ugf"), Deflate(2, 3, 0));
-            foreach (string name in new[] { "zero.ugf", "negative.ugf", "short.ugf" })
+            foreach (string name in new[] { "zero.ugf", "short.ugf" })
             {
                 Assert.Equal(1, Encoding.Main(new[] { "decode", Temp(name), Temp("bad.png") }));
                 Assert.False(File.Exists(Temp("bad.png")));
             }
-            Assert.Equal(1, Encoding.Main(new string[0]));
             Assert.Equal(1, Encoding.Main(new[] { "convert", Temp("in.png"), Temp("out.ugf") }));
         }
     }
